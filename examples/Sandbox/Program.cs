@@ -1,0 +1,22 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+
+namespace Sandbox
+{
+    internal static class Program
+    {
+        private static void Main(string[] args)
+        {
+            var host = new Host();
+            Console.WriteLine("Game folder: " + Directory.GetCurrentDirectory());
+            host.Run(args.Length > 0 ? File.ReadAllLines(args[0]) : ReadInput());
+        }
+
+        private static IEnumerable<string> ReadInput()
+        {
+            string line;
+            while ((line = Console.ReadLine()) != null) yield return line;
+        }
+    }
+}

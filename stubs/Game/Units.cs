@@ -54,20 +54,36 @@ namespace Landfall.TABS
     {
         private const float Acceleration = 10f;
         private readonly Dictionary<Transform, Vector3> restPlaces = new Dictionary<Transform, Vector3>();
+        private readonly RaycastHit[] scenery = new RaycastHit[16];
+        private Vector3 lastHip;
         public DataHandler data;
         public Vector3 force;
 
         private void Start()
         {
             foreach (Rigidbody part in GetComponentsInChildren<Rigidbody>(true)) restPlaces[part.transform] = part.transform.localPosition;
+            lastHip = data.mainRig.position;
         }
 
         /// <summary>
-        /// The body holds together: the root follows the hip, and every part keeps its place and
-        /// the hip's velocity.
+        /// A walker does not pass through scenery: a hip step that runs into a static collider is
+        /// taken back, with the part of the velocity that goes into it. The body holds together:
+        /// the root follows the hip, and every part keeps its place and the hip's velocity.
         /// </summary>
         private void FixedUpdate()
         {
+            Vector3 step = data.mainRig.position - lastHip;
+            int count = step.sqrMagnitude > 1e-8f ?
+                Physics.SphereCastNonAlloc(lastHip, 0.3f, step, scenery, step.magnitude, ~0, QueryTriggerInteraction.Ignore) : 0;
+            for (int i = 0; i < count; i++)
+            {
+                Vector3 normal = scenery[i].normal;
+                if (scenery[i].collider.attachedRigidbody != null || normal.y >= 0.5f) continue;
+                data.mainRig.position = lastHip;
+                data.mainRig.velocity -= normal * Mathf.Min(0f, Vector3.Dot(data.mainRig.velocity, normal));
+                break;
+            }
+            lastHip = data.mainRig.position;
             Vector3 hipRest = restPlaces[data.mainRig.transform];
             Vector3 drift = data.mainRig.position - (transform.position + transform.rotation * Vector3.Scale(transform.lossyScale, hipRest));
             transform.position += drift;

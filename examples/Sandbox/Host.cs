@@ -217,7 +217,11 @@ namespace Sandbox
             Frame();
         }
 
-        private void Aim(float x, float z) => Point(camera.WorldToScreenPoint(new Vector3(x, 0f, z)).x, camera.WorldToScreenPoint(new Vector3(x, 0f, z)).y);
+        private void Aim(float x, float z)
+        {
+            Vector3 screen = camera.WorldToScreenPoint(new Vector3(x, 0f, z));
+            Point(screen.x, screen.y);
+        }
 
         private static void Click()
         {

@@ -53,7 +53,7 @@ namespace Landfall.TABS
     public class MovementHandler : MonoBehaviour
     {
         private const float Acceleration = 10f;
-        private readonly Dictionary<Transform, Vector3> restPlaces = new Dictionary<Transform, Vector3>();
+        private readonly Dictionary<Rigidbody, Vector3> restPlaces = new Dictionary<Rigidbody, Vector3>();
         private readonly RaycastHit[] scenery = new RaycastHit[16];
         private Vector3 lastHip;
         public DataHandler data;
@@ -61,7 +61,7 @@ namespace Landfall.TABS
 
         private void Start()
         {
-            foreach (Rigidbody part in GetComponentsInChildren<Rigidbody>(true)) restPlaces[part.transform] = part.transform.localPosition;
+            foreach (Rigidbody part in GetComponentsInChildren<Rigidbody>(true)) restPlaces[part] = part.transform.localPosition;
             lastHip = data.mainRig.position;
         }
 
@@ -84,14 +84,13 @@ namespace Landfall.TABS
                 break;
             }
             lastHip = data.mainRig.position;
-            Vector3 hipRest = restPlaces[data.mainRig.transform];
+            Vector3 hipRest = restPlaces[data.mainRig];
             Vector3 drift = data.mainRig.position - (transform.position + transform.rotation * Vector3.Scale(transform.lossyScale, hipRest));
             transform.position += drift;
             foreach (var part in restPlaces)
             {
-                part.Key.localPosition = part.Value;
-                Rigidbody body = part.Key.GetComponent<Rigidbody>();
-                if (!body.isKinematic) body.velocity = data.mainRig.velocity;
+                part.Key.transform.localPosition = part.Value;
+                if (!part.Key.isKinematic) part.Key.velocity = data.mainRig.velocity;
             }
             Move();
         }

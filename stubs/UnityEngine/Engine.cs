@@ -26,8 +26,8 @@ namespace UnityEngine
             Live().SelectMany(go => go.components.OfType<MonoBehaviour>()).Where(b => b.live && !b.destroyed).ToArray();
 
         /// <summary>
-        /// Calls a message by name, private or public, on the behaviour's class or its bases. An
-        /// exception is logged and the frame goes on, as in the engine.
+        /// The message method of that name and parameters on the class or its bases, cached per
+        /// class and name.
         /// </summary>
         private static MethodInfo Find(Type target, string message, Type[] parameters)
         {

@@ -104,12 +104,9 @@ namespace UnityEngine.EventSystems
         private void Update()
         {
             var pointer = new PointerEventData(this) { position = Input.mousePosition };
-            var hits = new List<RaycastResult>();
-            RaycastAll(pointer, hits);
-            GameObject top = hits.Count > 0 ? hits[0].gameObject : null;
             if (Input.GetMouseButtonDown(0))
             {
-                pressed = top;
+                pressed = TopHit(pointer);
                 Execute<IPointerDownHandler>(pressed, h => h.OnPointerDown(pointer));
             }
             else if (Input.GetMouseButton(0) && Input.pointerMoved)
@@ -117,9 +114,16 @@ namespace UnityEngine.EventSystems
             if (Input.GetMouseButtonUp(0))
             {
                 Execute<IPointerUpHandler>(pressed, h => h.OnPointerUp(pointer));
-                if (pressed != null && pressed == top) Execute<IPointerClickHandler>(top, h => h.OnPointerClick(pointer));
+                if (pressed != null && pressed == TopHit(pointer)) Execute<IPointerClickHandler>(pressed, h => h.OnPointerClick(pointer));
                 pressed = null;
             }
+        }
+
+        private GameObject TopHit(PointerEventData pointer)
+        {
+            var hits = new List<RaycastResult>();
+            RaycastAll(pointer, hits);
+            return hits.Count > 0 ? hits[0].gameObject : null;
         }
 
         private static void Execute<T>(GameObject target, System.Action<T> send) where T : class, IEventSystemHandler

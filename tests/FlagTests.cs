@@ -82,13 +82,11 @@ namespace Attrition.Tests
         [Fact]
         public void RunnersGoAroundAWallToTheNearestFlagAndHoldWhileVehiclesNeverRun()
         {
-            var session = new Session(FlagsOn);
-            session.Slide("Capture time", 0.99f);
-            session.Run("wall -12 0 1 3 14\nhold LeftAlt\nwait 0.1\naim -2 0\npress G\naim 40 40\npress G\nrelease LeftAlt\n" +
-                "unit red Soldier -20 0\nunit red Soldier -20 3\nunit red Soldier -20 -20\nunit red Soldier -20 -24\nunit blue Tank -50 -55\nbattle\nwait 25");
+            var session = new Session(FlagsOn + "wall -15 0 1 3 14\nhold LeftAlt\nwait 0.1\naim 0 0\npress G\naim 40 40\npress G\nrelease LeftAlt\n" +
+                "unit red Soldier -30 1\nunit red Soldier -30 -1\nunit red Soldier -30 -38\nunit red Soldier -30 -42\nunit blue Tank 40 -40\nbattle\nwait 25");
             Assert.Contains("[Attrition Flag AI] Flag runners R:2 B:0", session.Log);
             Unit[] runners = Red().Take(2).ToArray();
-            Assert.All(runners, runner => Assert.True(FlatDistance(runner, -2f, 0f) < 7f, runner.data.mainRig.position.ToString()));
+            Assert.All(runners, runner => Assert.True(FlatDistance(runner, 0f, 0f) < 7f, runner.data.mainRig.position.ToString()));
             Vector3[] arrived = runners.Select(r => r.data.mainRig.position).ToArray();
             session.Run("wait 5");
             for (int i = 0; i < 2; i++)

@@ -53,6 +53,8 @@ namespace Landfall.TABS
     public class MovementHandler : MonoBehaviour
     {
         private const float Acceleration = 10f;
+        // A walker's width: no closer to scenery than the plug-in's widest probe (0.32 m, the chest), with a margin.
+        private const float Clearance = 0.35f;
         private readonly Dictionary<Rigidbody, Vector3> restPlaces = new Dictionary<Rigidbody, Vector3>();
         private readonly RaycastHit[] scenery = new RaycastHit[16];
         private Vector3 lastHip;
@@ -66,15 +68,16 @@ namespace Landfall.TABS
         }
 
         /// <summary>
-        /// A walker does not pass through scenery: a hip step that runs into a static collider is
-        /// taken back, with the part of the velocity that goes into it. The body holds together:
-        /// the root follows the hip, and every part keeps its place and the hip's velocity.
+        /// A walker does not pass through scenery: a hip step that comes within its width of a
+        /// static collider is taken back, with the part of the velocity that goes into it. The body
+        /// holds together: the root follows the hip, and every part keeps its place and the hip's
+        /// velocity.
         /// </summary>
         private void FixedUpdate()
         {
             Vector3 step = data.mainRig.position - lastHip;
             int count = step.sqrMagnitude > 1e-8f ?
-                Physics.SphereCastNonAlloc(lastHip, 0.3f, step, scenery, step.magnitude, ~0, QueryTriggerInteraction.Ignore) : 0;
+                Physics.SphereCastNonAlloc(lastHip, Clearance, step, scenery, step.magnitude, ~0, QueryTriggerInteraction.Ignore) : 0;
             for (int i = 0; i < count; i++)
             {
                 Vector3 normal = scenery[i].normal;

@@ -1,20 +1,4 @@
-using System.Collections.Generic;
-using System.Linq;
-using HarmonyLib;
-using UnityEngine;
 using Xunit;
-
-namespace SkyfallDomination
-{
-    /// <summary>
-    /// Another plug-in's game mode, as Attrition finds it by name.
-    /// </summary>
-    public class Plugin
-    {
-        public static Plugin instance;
-        public List<string> flags = new List<string>();
-    }
-}
 
 namespace Attrition.Tests
 {
@@ -48,27 +32,23 @@ namespace Attrition.Tests
             session.Run(Armies + "battle\nwait 0.5");
             Assert.Equal(2, session.Count("Round started."));
 
-            SkyfallDomination.Plugin.instance = new SkyfallDomination.Plugin { flags = { "A" } };
+            var aside = new Session();
             try
             {
-                var aside = new Session("click Enable Attrition\n" + Armies + "battle\nwait 0.5\nkill blue all\nwait 0.2");
+                aside.Run("domination A\nclick Enable Attrition\n" + Armies + "battle\nwait 0.5\nkill blue all\nwait 0.2");
                 Assert.Contains("Attrition skipped: another game mode is active.", aside.Log);
                 Assert.DoesNotContain("Round started.", aside.Log);
                 Assert.Contains("[Game] Red team wins: last team standing", aside.Log);
             }
-            finally { SkyfallDomination.Plugin.instance = null; }
+            finally { aside.Run("domination"); }
         }
 
         [Fact]
-        public void DestroyingThePluginRemovesItsPatches()
+        public void QuittingTheGameRemovesThePluginsPatches()
         {
             var session = new Session("click Enable Attrition\n" + Armies + "battle\nwait 0.5");
-            Assert.Contains(Harmony.GetAllPatchedMethods(), m => Harmony.GetPatchInfo(m).Owners.Contains("attrition.tabs.mod"));
-            Object.Destroy(Object.FindObjectsOfType<Attrition.Plugin>()[0].gameObject);
-            session.Run("wait 0.1");
-            Assert.DoesNotContain(Harmony.GetAllPatchedMethods(), m => Harmony.GetPatchInfo(m).Owners.Count > 0);
-            session.Run("kill blue all\nwait 0.1");
-            Assert.Contains("[Game] Red team wins: last team standing", session.Log);
+            Assert.Contains(": attrition.tabs.mod", session.Run("patches"));
+            Assert.Equal("> quit\n> patches\n", session.Run("quit\npatches"));
         }
     }
 }

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using BepInEx;
+using HarmonyLib;
 using Landfall.TABS;
 using Landfall.TABS.GameMode;
 using Landfall.TABS.GameState;
@@ -179,6 +180,14 @@ namespace Sandbox
                         Console.WriteLine(ring.name + " at " + ring.transform.position + " pieces " + pieces + " ring " + ring.startColor +
                             " radius " + new Vector2(ring.GetPosition(0).x, ring.GetPosition(0).z).magnitude.ToString("F1", CultureInfo.InvariantCulture));
                     }
+                    break;
+                case "domination":
+                    SkyfallDomination.Plugin.instance = word.Length > 1 ? new SkyfallDomination.Plugin { flags = word.Skip(1).ToList() } : null;
+                    break;
+                case "quit": Engine.Reset(); break;
+                case "patches":
+                    foreach (MethodBase method in Harmony.GetAllPatchedMethods().Where(m => Harmony.GetPatchInfo(m).Owners.Count > 0))
+                        Console.WriteLine(method.DeclaringType.FullName + "." + method.Name + ": " + string.Join(", ", Harmony.GetPatchInfo(method).Owners));
                     break;
                 case "config":
                     foreach (string file in Directory.GetFiles(Path.Combine("BepInEx", "config"), "*.cfg")) Console.Write(File.ReadAllText(file));

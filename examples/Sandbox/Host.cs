@@ -186,8 +186,11 @@ namespace Sandbox
                     break;
                 case "quit": Engine.Reset(); break;
                 case "patches":
-                    foreach (MethodBase method in Harmony.GetAllPatchedMethods().Where(m => Harmony.GetPatchInfo(m).Owners.Count > 0))
-                        Console.WriteLine(method.DeclaringType.FullName + "." + method.Name + ": " + string.Join(", ", Harmony.GetPatchInfo(method).Owners));
+                    foreach (MethodBase method in Harmony.GetAllPatchedMethods())
+                    {
+                        var owners = Harmony.GetPatchInfo(method).Owners;
+                        if (owners.Count > 0) Console.WriteLine(method.DeclaringType.FullName + "." + method.Name + ": " + string.Join(", ", owners));
+                    }
                     break;
                 case "config":
                     foreach (string file in Directory.GetFiles(Path.Combine("BepInEx", "config"), "*.cfg")) Console.Write(File.ReadAllText(file));

@@ -1108,12 +1108,21 @@ namespace Attrition
         {
             return slots.Count(s => s.Team == t && Alive(s.Current));
         }
+        /// <summary>
+        /// True while a slot of the team has a living unit, a death not yet charged, a spawn under
+        /// way, or a queued respawn that the flags do not hold back.
+        /// </summary>
+        private bool Standing(Team t)
+        {
+            return slots.Any(s => s.Team == t && (Alive(s.Current) || s.State == SlotState.Active ||
+                s.State == SlotState.Activating || s.State == SlotState.Queued && !s.FlagHeld));
+        }
         private void CheckVictory(BaseGameMode mode)
         {
             // These locals shadow the red/blue Side fields. The fields are reached through this
             // further down.
-            bool red = Living(Team.Red) > 0;
-            bool blue = Living(Team.Blue) > 0;
+            bool red = Standing(Team.Red);
+            bool blue = Standing(Team.Blue);
             if (red && blue) return;
             // Preserved units can briefly remain outside our original slot list.
             foreach (Unit u in UnityEngine.Object.FindObjectsOfType<Unit>())
@@ -1123,8 +1132,8 @@ namespace Attrition
                 else if (u.Team == Team.Blue) blue = true;
                 if (red && blue) return;
             }
-            // No living unit on either side. The round ends without calling DecideWinner, and
-            // BeforeWinner then lets the game handle it.
+            // No unit or respawn left on either side. The round ends without calling DecideWinner,
+            // and BeforeWinner then lets the game handle it.
             if (!red && !blue)
             {
                 finalElapsed=Time.time-startTime;

@@ -76,6 +76,11 @@ namespace Attrition.Tests
                     Assert.Contains("Respawn confirmed slot=2 team=Red", session.Log);
                     Assert.Contains("Respawn confirmed slot=4 team=Red", session.Log);
                 }
+                else
+                {
+                    session.Run("kill red 1\nwait 0.5");
+                    Assert.Contains("Blue wins Attrition", session.Log);
+                }
             }
         }
 

@@ -83,14 +83,20 @@ namespace Attrition.Tests
         }
 
         [Fact]
-        public void AttritionHoldsTheGamesWinnerCallThenDeclaresItOrLeavesTheTieToTheGame()
+        public void AWipedOutTeamFightsOnWhileItHasRespawnsThenAttritionDeclaresTheWinnerOrLeavesTheTieToTheGame()
         {
-            var session = new Session(TwoEach + "battle\nwait 1\nkill blue 1\nwait 0.5\nkill blue 1\nwait 0.5");
+            var session = new Session(TwoEach + "click 250\nbackspace 3\ntype 1\nbattle\nwait 1\nkill blue all\nwait 0.5");
+            Assert.Contains("Reserved slot=3 team=Blue cost=1 left=0", session.Log);
+            Assert.Contains("Retired slot=4 team=Blue insufficient tickets=0", session.Log);
+            Assert.DoesNotContain("wins", session.Log);
+            session.Run("wait 10");
+            Assert.Contains("Respawn confirmed slot=3 team=Blue", session.Log);
+            session.Run("kill blue all\nwait 0.5");
             Assert.Contains("Red wins Attrition", session.Log);
             Assert.Contains("[Game] Red team wins: Attrition", session.Log);
             Assert.DoesNotContain("last team standing", session.Log);
 
-            var tie = new Session(TwoEach + "battle\nwait 1\nkill red all\nkill blue all\nwait 0.5");
+            var tie = new Session(TwoEach + "click 250\nbackspace 3\ntype 0\nbattle\nwait 1\nkill red all\nkill blue all\nwait 0.5");
             Assert.Contains("Both armies exhausted; native tie handling restored.", tie.Log);
             Assert.Contains("[Game] Draw", tie.Log);
         }

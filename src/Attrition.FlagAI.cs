@@ -263,7 +263,7 @@ namespace Attrition
             // after each scan.
             if (Time.time >= nextScan)
             {
-                nextScan = Time.time + 2.8f;
+                nextScan = Time.time + WalkPathSettings.DetectEverySeconds;
                 // The loop runs backwards so RemoveAt does not skip the next agent. Dead agents
                 // are also dropped from the stride map before they are destroyed.
                 for (int i = Agents.Count - 1; i >= 0; i--)

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using Landfall.TABS;
 using UnityEngine;
+using static Attrition.WalkPathSettings;
 
 namespace Attrition;
 
@@ -77,7 +78,7 @@ public sealed class FlagRunnerAgent : MonoBehaviour
         chosenSide = ((owner.GetInstanceID() & 1) == 0) ? 1f : -1f;
         // A random first delay spreads units' probe work across frames. Later checks repeat every
         // 0.36 s.
-        nextCheck = Time.time + Random.Range(0.05f, 0.36f);
+        nextCheck = Time.time + Random.Range(0.05f, CheckEverySeconds);
         FlagStride.Register(unit, this);
     }
 
@@ -255,7 +256,7 @@ public sealed class FlagRunnerAgent : MonoBehaviour
 
         if (Time.time < nextCheck)
             return;
-        nextCheck = Time.time + 0.36f;
+        nextCheck = Time.time + CheckEverySeconds;
 
         if (mainRig == null || mainRig.isKinematic)
             FindMainBody();
@@ -506,13 +507,13 @@ public sealed class FlagRunnerAgent : MonoBehaviour
 
         if (Time.time >= nextReplan && FlagRunnerManager.CanPlanNow())
         {
-            nextReplan = Time.time + 2.2f;
+            nextReplan = Time.time + ReplanCooldown;
             if (TryBuildRoute(origin, flagDestination))
             {
                 var firstStep = WalkPathUtil.Horizontal(route[0] - origin).normalized;
                 if (FlagStepClear(origin, firstStep))
                 {
-                    detourExpires = Time.time + 11f;
+                    detourExpires = Time.time + DetourTimeout;
                     flagDirectionSafe = true;
                     return;
                 }
@@ -790,13 +791,13 @@ public sealed class FlagRunnerAgent : MonoBehaviour
         // Under 1.05 m one sample is taken at the end. Otherwise samples are spaced at most 0.56 m
         // apart: 1.7 m gives ceil(3.04) = 4 samples 0.425 m apart. Each floor must be within 0.32
         // m of the previous one.
-        var samples = distance < 1.05f ? 1 : Mathf.CeilToInt(distance / 0.56f);
+        var samples = distance < 1.05f ? 1 : Mathf.CeilToInt(distance / SupportedSegmentSample);
         for (var i = 1; i <= samples; i++)
         {
             var sample = here + normalized * (distance * i / samples);
             if (!FindFloor(sample, out var floorY))
                 return false;
-            if (Mathf.Abs(floorY - previousFloor) > 0.32f)
+            if (Mathf.Abs(floorY - previousFloor) > MaxTraversableStep)
                 return false;
             sample.y = floorY;
             if (!ClearAt(sample))
@@ -825,7 +826,7 @@ public sealed class FlagRunnerAgent : MonoBehaviour
             {
                 var existing = failedLocations[i];
                 existing.Failures = Mathf.Min(4, existing.Failures + 1);
-                existing.Expires = Time.time + 13f;
+                existing.Expires = Time.time + FailedLocationMemory;
                 failedLocations[i] = existing;
                 return;
             }
@@ -835,7 +836,7 @@ public sealed class FlagRunnerAgent : MonoBehaviour
         failedLocations.Add(new FailedLocation
         {
             Point = location,
-            Expires = Time.time + 13f,
+            Expires = Time.time + FailedLocationMemory,
             Failures = 1
         });
     }
@@ -958,7 +959,7 @@ public sealed class FlagRunnerAgent : MonoBehaviour
                 var hitFloor = sampledFloor.HasValue
                     ? Mathf.Lerp(floor, endFloor, Mathf.Clamp01(hit.distance / length))
                     : floor;
-                if (hit.normal.y > 0.76f && hit.point.y <= hitFloor + 0.32f)
+                if (hit.normal.y > 0.76f && hit.point.y <= hitFloor + MaxTraversableStep)
                     continue;
                 if (sampledFloor.HasValue)
                     flagBlocker = collider;
@@ -1026,15 +1027,15 @@ public sealed class FlagRunnerAgent : MonoBehaviour
     bool ClearAt(Vector3 groundPoint)
     {
         var bottom = groundPoint + Vector3.up * 0.56f;
-        var top = groundPoint + Vector3.up * 1.9f;
+        var top = groundPoint + Vector3.up * StandingClearanceTop;
         var hits = collisionBuffer;
         var count = Physics.OverlapCapsuleNonAlloc(
-            bottom, top, 0.48f, hits, ~4, QueryTriggerInteraction.Ignore);
+            bottom, top, ClearanceRadius, hits, ~4, QueryTriggerInteraction.Ignore);
         if (count == collisionBuffer.Length)
         {
             hits = crowdedOverlaps;
             count = Physics.OverlapCapsuleNonAlloc(
-                bottom, top, 0.48f, hits, ~4, QueryTriggerInteraction.Ignore);
+                bottom, top, ClearanceRadius, hits, ~4, QueryTriggerInteraction.Ignore);
             if (count == hits.Length)
                 return false;
         }
@@ -1076,7 +1077,7 @@ public sealed class FlagRunnerAgent : MonoBehaviour
                 continue;
             // The floor itself is a cast hit. Walking over small kerbs is okay
             // when the upper body capsule is not hitting an obstacle.
-            if (hit.normal.y > 0.76f && hit.point.y <= Mathf.Min(from.y, to.y) + 0.32f)
+            if (hit.normal.y > 0.76f && hit.point.y <= Mathf.Min(from.y, to.y) + MaxTraversableStep)
                 continue;
             return true;
         }
@@ -1094,7 +1095,7 @@ public sealed class FlagRunnerAgent : MonoBehaviour
         if (!FindFloor(start, out var sourceFloor))
             return false;
 
-        var step = 1.1f;
+        var step = GridStep;
         var origin = new Vector3(start.x, sourceFloor, start.z);
         var delta = WalkPathUtil.Horizontal(enemy - origin);
         // Targets under about 2.35 m (the square root of 5.5) horizontally are not planned for.
@@ -1106,12 +1107,12 @@ public sealed class FlagRunnerAgent : MonoBehaviour
         // 10 cells from the centre along the main axis.
         var goal = origin + delta.normalized *
                    Mathf.Min(11.5f, delta.magnitude - 1f);
-        var mid = 12;
-        var gx = Mathf.Clamp(mid + Mathf.RoundToInt((goal.x - origin.x) / step), 0, 24);
-        var gy = Mathf.Clamp(mid + Mathf.RoundToInt((goal.z - origin.z) / step), 0, 24);
-        var goalIndex = gy * 25 + gx;
-        var start0 = mid * 25 + mid;
-        var cellCount = 25 * 25;
+        var mid = GridSize / 2;
+        var gx = Mathf.Clamp(mid + Mathf.RoundToInt((goal.x - origin.x) / step), 0, GridSize - 1);
+        var gy = Mathf.Clamp(mid + Mathf.RoundToInt((goal.z - origin.z) / step), 0, GridSize - 1);
+        var goalIndex = gy * GridSize + gx;
+        var start0 = mid * GridSize + mid;
+        var cellCount = GridSize * GridSize;
         var status = new byte[cellCount]; // 0 unknown, 1 clear, 2 blocked
         var groundY = new float[cellCount];
         var scores = new float[cellCount];
@@ -1130,11 +1131,10 @@ public sealed class FlagRunnerAgent : MonoBehaviour
 
         // The expansion cap (580 of 625 cells) bounds the raycasts per plan, since each expansion
         // can probe up to eight neighbours.
-        const int maxExpansions = 580;
         var bestIndex = start0;
         var bestCost = GridDistance(mid, mid, gx, gy);
         var exact = false;
-        for (var expansion = 0; expansion < maxExpansions; expansion++)
+        for (var expansion = 0; expansion < SearchMaxExpansions; expansion++)
         {
             // Small grids make a linear-scan queue cheaper than allocating a
             // generic queue every frame.
@@ -1159,8 +1159,8 @@ public sealed class FlagRunnerAgent : MonoBehaviour
                 break;
             }
 
-            var cx = current % 25;
-            var cy = current / 25;
+            var cx = current % GridSize;
+            var cy = current / GridSize;
             var goalKnown = GridDistance(cx, cy, gx, gy);
             // Track the best partial result: a cell more than 0.1 cells nearer the goal than the
             // current best. Its path cost must be at least 1.2, which excludes a single
@@ -1178,29 +1178,29 @@ public sealed class FlagRunnerAgent : MonoBehaviour
                     continue;
                 var nx = cx + ox;
                 var ny = cy + oy;
-                if (nx < 0 || ny < 0 || nx >= 25 || ny >= 25)
+                if (nx < 0 || ny < 0 || nx >= GridSize || ny >= GridSize)
                     continue;
-                var next = ny * 25 + nx;
+                var next = ny * GridSize + nx;
                 // CanUseGridCell also fills groundY[next], so it must run before the height
                 // comparison below reads that value.
-                if (closed[next] || !CanUseGridCell(next, origin, step, 25, mid, status, groundY))
+                if (closed[next] || !CanUseGridCell(next, origin, step, GridSize, mid, status, groundY))
                     continue;
                 // Do not squeeze diagonally between two diagonal obstacles.
                 if (ox != 0 && oy != 0)
                 {
-                    var a = cy * 25 + nx;
-                    var b = ny * 25 + cx;
-                    if (!CanUseGridCell(a, origin, step, 25, mid, status, groundY) ||
-                        !CanUseGridCell(b, origin, step, 25, mid, status, groundY))
+                    var a = cy * GridSize + nx;
+                    var b = ny * GridSize + cx;
+                    if (!CanUseGridCell(a, origin, step, GridSize, mid, status, groundY) ||
+                        !CanUseGridCell(b, origin, step, GridSize, mid, status, groundY))
                     {
                         continue;
                     }
                 }
-                if (Mathf.Abs(groundY[current] - groundY[next]) > 0.32f)
+                if (Mathf.Abs(groundY[current] - groundY[next]) > MaxTraversableStep)
                     continue;
 
-                var from = CellPosition(current, origin, step, 25, mid, groundY[current]);
-                var to = CellPosition(next, origin, step, 25, mid, groundY[next]);
+                var from = CellPosition(current, origin, step, GridSize, mid, groundY[current]);
+                var to = CellPosition(next, origin, step, GridSize, mid, groundY[next]);
                 var stepCost = (ox == 0 || oy == 0 ? 1f : 1.4142f) +
                               Mathf.Abs(groundY[current] - groundY[next]) * 0.4f;
                 stepCost += FailedRoutePenalty(to);
@@ -1217,8 +1217,8 @@ public sealed class FlagRunnerAgent : MonoBehaviour
 
                 var midpoint = (from + to) * 0.5f;
                 if (!FindFloor(midpoint, out var midpointFloor) ||
-                    Mathf.Abs(midpointFloor - from.y) > 0.32f ||
-                    Mathf.Abs(midpointFloor - to.y) > 0.32f)
+                    Mathf.Abs(midpointFloor - from.y) > MaxTraversableStep ||
+                    Mathf.Abs(midpointFloor - to.y) > MaxTraversableStep)
                 {
                     continue;
                 }
@@ -1248,11 +1248,11 @@ public sealed class FlagRunnerAgent : MonoBehaviour
             var lateral = Vector3.Cross(Vector3.up, toward).normalized;
             var detour = -1;
             var detourScore = float.NegativeInfinity;
-            for (var i = 0; i < 625; i++)
+            for (var i = 0; i < cellCount; i++)
             {
                 if (!closed[i] || i == start0 || float.IsInfinity(scores[i]))
                     continue;
-                var p = CellPosition(i, origin, step, 25, mid, groundY[i]);
+                var p = CellPosition(i, origin, step, GridSize, mid, groundY[i]);
                 var offset = WalkPathUtil.Horizontal(p - origin);
                 var forward = Vector3.Dot(offset, toward);
                 var offLine = Mathf.Abs(Vector3.Dot(offset, lateral));
@@ -1292,7 +1292,7 @@ public sealed class FlagRunnerAgent : MonoBehaviour
         // route[0] is the first step away from the unit.
         while (index != start0 && index != -1 && limit++ < cellCount)
         {
-            reversed.Add(CellPosition(index, origin, step, 25, mid, groundY[index]));
+            reversed.Add(CellPosition(index, origin, step, GridSize, mid, groundY[index]));
             index = parents[index];
         }
         reversed.Reverse();

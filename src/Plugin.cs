@@ -647,7 +647,7 @@ namespace Attrition
             {
                 dragSelecting=false;
                 // Under 8 px (64 squared), the gesture is a click toggle at its start point.
-                if((dragEnd-dragStart).sqrMagnitude<64f)ToggleSelected(mode,dragStart);
+                if((dragEnd-dragStart).sqrMagnitude<DragThreshold*DragThreshold)ToggleSelected(mode,dragStart);
                 else SelectBox(mode,DragRect(dragStart,dragEnd));
             }
             else if(!Input.GetMouseButton(0))dragSelecting=false;
@@ -675,7 +675,7 @@ namespace Attrition
         private void DrawSelectionBox()
         {
             // Drawn on repaint only, and only once the drag passes the 8 px click threshold.
-            if(!dragSelecting||Event.current.type!=EventType.Repaint||(dragEnd-dragStart).sqrMagnitude<64f)return;
+            if(!dragSelecting||Event.current.type!=EventType.Repaint||(dragEnd-dragStart).sqrMagnitude<DragThreshold*DragThreshold)return;
             Rect r=DragRect(dragStart,dragEnd);
             GUI.DrawTexture(r,selectionFill);
             GUI.DrawTexture(new Rect(r.x,r.y,r.width,2f),selectionBorder);

@@ -133,12 +133,12 @@ namespace Attrition
 
         private static Vector3 FlagRotationTarget(Vector3 native, DataHandler data)
         {
-            FlagRunnerAgent d;
-            if (data == null || !ActiveWalker(data.unit, out d) ||
-                !d.TravelHeading(out Vector3 dir)) return native;
+            FlagRunnerAgent agent;
+            if (data == null || !ActiveWalker(data.unit, out agent) ||
+                !agent.TravelHeading(out Vector3 dir)) return native;
             // A target within about 8 degrees of straight behind the body (cos 172° ≈ -0.99) is
             // turned 12° about up, so the turn gets a definite side.
-            if (Vector3.Dot(d.BodyForward(), dir) < -0.99f)
+            if (Vector3.Dot(agent.BodyForward(), dir) < -0.99f)
                 return Quaternion.AngleAxis(12f, Vector3.up) * dir;
             return dir;
         }
@@ -147,34 +147,34 @@ namespace Attrition
         // active flag runners.
         private static void FlagLook(Unit ___m_unit, ref Vector3 __0)
         {
-            FlagRunnerAgent d;
+            FlagRunnerAgent agent;
             // Look requests of length 0.01 or less are passed through unchanged, so a cleared look
             // direction is not turned into a heading.
             if (__0.sqrMagnitude > 0.0001f &&
-                ActiveWalker(___m_unit, out d) && d.TravelHeading(out Vector3 dir)) __0 = dir;
+                ActiveWalker(___m_unit, out agent) && agent.TravelHeading(out Vector3 dir)) __0 = dir;
         }
         private static void FlagSpeed(Unit ___m_unit, ref float __0)
         {
-            FlagRunnerAgent d;
+            FlagRunnerAgent agent;
             // Every speed request from an active runner is replaced, whatever value was asked for.
-            if (ActiveWalker(___m_unit, out d)) __0 = d.FlagThrottle();
+            if (ActiveWalker(___m_unit, out agent)) __0 = agent.FlagThrottle();
         }
         internal static bool ObjectiveHooksReady { get; private set; }
 
         internal static void InstallFlagHooks()
         {
-            var oldHooks = flagHooks = new Harmony("attrition.tabs.flagwalk");
+            flagHooks = new Harmony("attrition.tabs.flagwalk");
             try
             {
                 // The Harmony hooks depend on the stride ILHook, so Install must run before this.
                 if (!Ready) throw new InvalidOperationException("Native stride adapter unavailable");
                 var api = typeof(Landfall.TABS.AI.UnitAPI);
-                oldHooks.Patch(AccessTools.Method(typeof(RotationHandler), "BatchedFixedUpdate"),
+                flagHooks.Patch(AccessTools.Method(typeof(RotationHandler), "BatchedFixedUpdate"),
                     transpiler: new HarmonyMethod(typeof(FlagStride), nameof(PatchRotationTargets)));
-                oldHooks.Patch(AccessTools.Method(api, "SetLookDirection",
+                flagHooks.Patch(AccessTools.Method(api, "SetLookDirection",
                         new[] { typeof(Vector3), typeof(bool) }),
                     prefix: new HarmonyMethod(typeof(FlagStride), nameof(FlagLook)));
-                oldHooks.Patch(AccessTools.Method(api, "SetMovementSpeed",
+                flagHooks.Patch(AccessTools.Method(api, "SetMovementSpeed",
                         new[] { typeof(float), typeof(bool) }),
                     prefix: new HarmonyMethod(typeof(FlagStride), nameof(FlagSpeed)));
                 ObjectiveHooksReady = true;
@@ -183,7 +183,7 @@ namespace Attrition
             {
                 // This removes any patches that went in before the failure, and
                 // ObjectiveHooksReady stays false.
-                oldHooks.UnpatchSelf();
+                flagHooks.UnpatchSelf();
                 UnityEngine.Debug.LogError("[Attrition Flag AI] Flag walk hooks unavailable: " + error);
             }
         }

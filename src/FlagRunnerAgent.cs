@@ -1089,7 +1089,7 @@ public sealed class FlagRunnerAgent : MonoBehaviour
     /// probed lazily and cached per call. On success, route holds world points in walking order,
     /// excluding the start cell.
     /// </summary>
-    bool TryBuildRoute(Vector3 start, Vector3 enemy)
+    bool TryBuildRoute(Vector3 start, Vector3 destination)
     {
         route.Clear();
         if (!FindFloor(start, out var sourceFloor))
@@ -1097,7 +1097,7 @@ public sealed class FlagRunnerAgent : MonoBehaviour
 
         var step = GridStep;
         var origin = new Vector3(start.x, sourceFloor, start.z);
-        var delta = WalkPathUtil.Horizontal(enemy - origin);
+        var delta = WalkPathUtil.Horizontal(destination - origin);
         // Targets under about 2.35 m (the square root of 5.5) horizontally are not planned for.
         if (delta.sqrMagnitude < 5.5f)
             return false;
@@ -1111,7 +1111,7 @@ public sealed class FlagRunnerAgent : MonoBehaviour
         var gx = Mathf.Clamp(mid + Mathf.RoundToInt((goal.x - origin.x) / step), 0, GridSize - 1);
         var gy = Mathf.Clamp(mid + Mathf.RoundToInt((goal.z - origin.z) / step), 0, GridSize - 1);
         var goalIndex = gy * GridSize + gx;
-        var start0 = mid * GridSize + mid;
+        var startIndex = mid * GridSize + mid;
         var cellCount = GridSize * GridSize;
         var status = new byte[cellCount]; // 0 unknown, 1 clear, 2 blocked
         var groundY = new float[cellCount];
@@ -1123,15 +1123,15 @@ public sealed class FlagRunnerAgent : MonoBehaviour
         // The heuristics array holds f = g + h, not h alone. The open-set scan below picks the
         // lowest f, and on a tie the lowest index.
         for (var i = 0; i < cellCount; i++) { scores[i] = float.PositiveInfinity; heuristics[i] = float.PositiveInfinity; parents[i] = -1; }
-        status[start0] = 1;
-        groundY[start0] = sourceFloor;
-        open[start0] = true;
-        scores[start0] = 0f;
-        heuristics[start0] = GridDistance(mid, mid, gx, gy);
+        status[startIndex] = 1;
+        groundY[startIndex] = sourceFloor;
+        open[startIndex] = true;
+        scores[startIndex] = 0f;
+        heuristics[startIndex] = GridDistance(mid, mid, gx, gy);
 
         // The expansion cap (580 of 625 cells) bounds the raycasts per plan, since each expansion
         // can probe up to eight neighbours.
-        var bestIndex = start0;
+        var bestIndex = startIndex;
         var bestCost = GridDistance(mid, mid, gx, gy);
         var exact = false;
         for (var expansion = 0; expansion < SearchMaxExpansions; expansion++)
@@ -1161,13 +1161,13 @@ public sealed class FlagRunnerAgent : MonoBehaviour
 
             var cx = current % GridSize;
             var cy = current / GridSize;
-            var goalKnown = GridDistance(cx, cy, gx, gy);
+            var goalDistance = GridDistance(cx, cy, gx, gy);
             // Track the best partial result: a cell more than 0.1 cells nearer the goal than the
             // current best. Its path cost must be at least 1.2, which excludes a single
             // unpenalised straight step from the start.
-            if (goalKnown + 0.1f < bestCost && scores[current] >= 1.2f)
+            if (goalDistance + 0.1f < bestCost && scores[current] >= 1.2f)
             {
-                bestCost = goalKnown;
+                bestCost = goalDistance;
                 bestIndex = current;
             }
 
@@ -1239,9 +1239,9 @@ public sealed class FlagRunnerAgent : MonoBehaviour
         // cell is not at least one cell nearer the goal than the start. Only cells that were
         // actually expanded are candidates, so every sideways pick has a parent chain back to the
         // start.
-        if (bestIndex == start0 || (!exact && bestCost > GridDistance(mid, mid, gx, gy) - 1f))
+        if (bestIndex == startIndex || (!exact && bestCost > GridDistance(mid, mid, gx, gy) - 1f))
         {
-            // Enemy is beyond the legal grid or entirely sealed. Search for a
+            // The destination is beyond the legal grid or entirely sealed. Search for a
             // cleared mutually-reachable sideways lane rather than immediately
             // falling back to a wall-pinned speed command.
             var toward = delta.normalized;
@@ -1250,7 +1250,7 @@ public sealed class FlagRunnerAgent : MonoBehaviour
             var detourScore = float.NegativeInfinity;
             for (var i = 0; i < cellCount; i++)
             {
-                if (!closed[i] || i == start0 || float.IsInfinity(scores[i]))
+                if (!closed[i] || i == startIndex || float.IsInfinity(scores[i]))
                     continue;
                 var p = CellPosition(i, origin, step, GridSize, mid, groundY[i]);
                 var offset = WalkPathUtil.Horizontal(p - origin);
@@ -1266,11 +1266,11 @@ public sealed class FlagRunnerAgent : MonoBehaviour
                 // The score favours lateral clearance first and forward progress second. It
                 // subtracts path cost and remembered failures, so a cheap, wide, unfailed corner
                 // wins.
-                var detourScore2 = offLine * 1.1f + forward * 0.48f - scores[i] * 0.27f -
+                var candidateScore = offLine * 1.1f + forward * 0.48f - scores[i] * 0.27f -
                              FailedRoutePenalty(p) * 0.8f;
-                if (detourScore2 > detourScore)
+                if (candidateScore > detourScore)
                 {
-                    detourScore = detourScore2;
+                    detourScore = candidateScore;
                     detour = i;
                 }
             }
@@ -1290,7 +1290,7 @@ public sealed class FlagRunnerAgent : MonoBehaviour
         var limit = 0;
         // The limit guards the parent walk against cycles. The start cell is never added, so
         // route[0] is the first step away from the unit.
-        while (index != start0 && index != -1 && limit++ < cellCount)
+        while (index != startIndex && index != -1 && limit++ < cellCount)
         {
             reversed.Add(CellPosition(index, origin, step, GridSize, mid, groundY[index]));
             index = parents[index];

@@ -362,12 +362,12 @@ namespace Attrition
             {
                 Type type = assembly.GetType("SkyfallDomination.Plugin", false);
                 if (type == null) continue;
-                FieldInfo iField = type.GetField("instance",
+                FieldInfo instanceField = type.GetField("instance",
                     BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
                 FieldInfo flagsField = type.GetField("flags",
                     BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                if (iField == null || flagsField == null) continue;
-                object domination = iField.GetValue(null);
+                if (instanceField == null || flagsField == null) continue;
+                object domination = instanceField.GetValue(null);
                 if (domination == null) continue;
                 ICollection captured = flagsField.GetValue(domination) as ICollection;
                 if (captured != null && captured.Count > 0)
@@ -1071,29 +1071,29 @@ namespace Attrition
                     GameObject[] spawned = s.Blueprint.Spawn(s.Position, s.Rotation,
                         s.Team, 1f, null);
                     // Spawn() may return the hull object, while Unit can be on descendants.
-                    Unit selected = null;
+                    Unit spawnedUnit = null;
                     if (spawned != null)
                         foreach (GameObject root in spawned)
                         {
                             if (root == null) continue;
                             foreach (Unit candidate in root.GetComponentsInChildren<Unit>(true))
                                 if (candidate != null && candidate.unitBlueprint == s.Blueprint &&
-                                    candidate.Team == s.Team) { selected = candidate; break; }
-                            if (selected != null) break;
+                                    candidate.Team == s.Team) { spawnedUnit = candidate; break; }
+                            if (spawnedUnit != null) break;
                         }
-                    if (selected == null)
+                    if (spawnedUnit == null)
                         throw new InvalidOperationException("Native Spawn returned no matching unit");
                     // A unit may belong to at most one slot. A live claim by another slot aborts
                     // this spawn, refunded through SpawnFailed. A stale claim by a queued or
                     // retired slot is dropped.
-                    foreach(Slot other in slots)if(!ReferenceEquals(other,s)&&other.Current==selected)
+                    foreach(Slot other in slots)if(!ReferenceEquals(other,s)&&other.Current==spawnedUnit)
                     { if(other.State==SlotState.Active||other.State==SlotState.Activating)
                             throw new InvalidOperationException("Native Spawn returned an already-owned active unit");
                         other.Current=null; }
-                    s.Current = selected;
+                    s.Current = spawnedUnit;
                     // The spawned unit may not pass Alive yet. It then has 2 game seconds before
                     // the slot is retired and refunded.
-                    if(Alive(selected))Confirm(s);else {s.State=SlotState.Activating;s.Due=Time.time+2f;}
+                    if(Alive(spawnedUnit))Confirm(s);else {s.State=SlotState.Activating;s.Due=Time.time+2f;}
                 }
                 catch (Exception e)  { SpawnFailed(s, e.ToString()); }
             }
@@ -1818,14 +1818,14 @@ namespace Attrition
             // most 2600.
             if(num*quota.Denominator==quota.Numerator*den)return;
             // True when the new ratio is larger than the current one.
-            bool lowering=num*quota.Denominator>quota.Numerator*den;
+            bool rising=num*quota.Denominator>quota.Numerator*den;
             quota.Numerator=num;quota.Denominator=den;quota.Credit=0;
             Slot[] queued=slots.Where(s=>s.Team==team&&s.State==SlotState.Queued).OrderBy(s=>s.Due).ThenBy(s=>s.Number).ToArray();
             // On a larger ratio, slots already released stay released, and held slots are freed in
             // Due order until the new share is reached. Example: 5 queued, 1 free, new ratio
             // 100/200 gives target max(1, 500/200=2) = 2. One held slot is freed and Credit
             // carries 500 % 200 = 100.
-            if(lowering)
+            if(rising)
             {
                 int target=Math.Max(queued.Count(s=>!s.FlagHeld),queued.Length*num/den);
                 // Unheld slots (false) sort first. OrderBy is stable, so Due order is kept inside
